@@ -59,3 +59,41 @@ internal sealed record HubProduct(
 internal sealed record HubLinks(
     string Account,
     string Pricing);
+
+internal sealed record HubUser(
+    string Email,
+    string Name);
+
+internal sealed record LoginReply(
+    string Token,
+    string HubToken,
+    DateTimeOffset ExpiresAt,
+    HubUser User);
+
+internal sealed record RefreshReply(
+    string Token,
+    DateTimeOffset ExpiresAt,
+    HubUser User);
+
+internal sealed record ProductsReply(
+    List<HubProduct> Products,
+    HubLinks Links);
+
+/// <summary>
+/// The public product list: only Id, Name, Kind and RevitVersions are sent.
+/// </summary>
+internal sealed record CatalogReply(
+    List<HubProduct> Products);
+
+internal sealed record HubConfig(
+    string? GoogleClientId);
+
+internal sealed record DownloadReply(
+    string Url,
+    string Sha256,
+    int Build);
+
+/// <summary>Amount is in minor units: 129900 is 1,299.00.</summary>
+internal sealed record Price(
+    string Currency,
+    long Amount);
