@@ -33,3 +33,9 @@ sealed class FakeServer : HttpMessageHandler
     internal static SecureStore TempStore() =>
         new(Path.Combine(Path.GetTempPath(), "obnemex-tests", Guid.NewGuid().ToString("N"), "session.bin"));
 }
+
+/// <summary>Reports at once, on the calling thread.</summary>
+sealed class SyncProgress<T>(List<T> seen) : IProgress<T>
+{
+    public void Report(T value) => seen.Add(value);
+}
