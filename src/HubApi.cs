@@ -117,7 +117,8 @@ internal sealed class HubApi : IHubApi
             response = await files.GetAsync(link, HttpCompletionOption.ResponseHeadersRead, cancel)
                 .ConfigureAwait(false);
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        catch (Exception ex) when ((ex is HttpRequestException or TaskCanceledException)
+            && !cancel.IsCancellationRequested)
         {
             throw Network();
         }
@@ -165,10 +166,11 @@ internal sealed class HubApi : IHubApi
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
             if (body is not null) request.Content = JsonContent.Create(body, options: Json);
             // Any HttpClient error, including a timeout, becomes the one NETWORK error with status
-            // 0.
+            // 0. The caller's own cancellation is passed on as it is.
             response = await http.SendAsync(request, cancel).ConfigureAwait(false);
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        catch (Exception ex) when ((ex is HttpRequestException or TaskCanceledException)
+            && !cancel.IsCancellationRequested)
         {
             throw Network();
         }
