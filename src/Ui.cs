@@ -208,10 +208,10 @@ internal static class Ui
                 Source = new System.Windows.Media.Imaging.BitmapImage(
                     new Uri($"pack://application:,,,/ObneMex;component/Assets/products/{id}.png")),
                 Width = size, Height = size,
-                Stretch = System.Windows.Media.Stretch.Uniform,
+                Stretch = Stretch.Uniform,
             };
-            System.Windows.Media.RenderOptions.SetBitmapScalingMode(image,
-                System.Windows.Media.BitmapScalingMode.HighQuality);
+            RenderOptions.SetBitmapScalingMode(image,
+                BitmapScalingMode.HighQuality);
             AutomationProperties.SetName(image, name);
             return new Border { Width = size, Height = size, Child = image };
         }

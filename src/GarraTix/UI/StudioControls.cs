@@ -26,10 +26,10 @@ internal static class StudioControls
     /// A named switch showing its title and, when given, a muted description beneath.
     /// The tooltip repeats the description, or the title when there is none.
     /// </summary>
-    internal static System.Windows.Controls.CheckBox Switch(string title, string badge, string description = "")
+    internal static CheckBox Switch(string title, string badge, string description = "")
     {
         StackPanel body = new();
-        TextBlock heading = new() { Text = title, FontSize = 11, TextWrapping = System.Windows.TextWrapping.Wrap };
+        TextBlock heading = new() { Text = title, FontSize = 11, TextWrapping = TextWrapping.Wrap };
         heading.SetResourceReference(TextBlock.ForegroundProperty, "TextBrush");
         body.Children.Add(heading);
         // An empty description adds no second line, and the tooltip then repeats the title.
@@ -39,20 +39,20 @@ internal static class StudioControls
             {
                 Text = description,
                 FontSize = 10,
-                TextWrapping = System.Windows.TextWrapping.Wrap,
-                Margin = new System.Windows.Thickness(0, 3, 0, 0),
+                TextWrapping = TextWrapping.Wrap,
+                Margin = new Thickness(0, 3, 0, 0),
             };
             detail.SetResourceReference(TextBlock.ForegroundProperty, "MutedBrush");
             body.Children.Add(detail);
         }
 
-        System.Windows.Controls.CheckBox c = new()
+        CheckBox c = new()
         {
             Content = body,
             Tag = badge,
-            Margin = new System.Windows.Thickness(0, 0, 0, 6),
+            Margin = new Thickness(0, 0, 0, 6),
             MinHeight = 46,
-            VerticalContentAlignment = System.Windows.VerticalAlignment.Center,
+            VerticalContentAlignment = VerticalAlignment.Center,
         };
         c.SetResourceReference(FrameworkElement.StyleProperty, "StudioRulePill");
         // Assistive technology reads only the title, never the description.
@@ -120,25 +120,25 @@ internal static class StudioControls
     internal static Border Card(string number, string title, UIElement content)
     {
         StackPanel stack = new();
-        Grid head = new() { Margin = new System.Windows.Thickness(0, 0, 0, 12) };
-        head.ColumnDefinitions.Add(new ColumnDefinition { Width = new System.Windows.GridLength(36) });
+        Grid head = new() { Margin = new Thickness(0, 0, 0, 12) };
+        head.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(36) });
         head.ColumnDefinitions.Add(new ColumnDefinition());
-        head.ColumnDefinitions.Add(new ColumnDefinition { Width = System.Windows.GridLength.Auto });
+        head.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         Border badge = new()
         {
-            Child = new TextBlock { Text = number, FontSize = 11, FontWeight = System.Windows.FontWeights.SemiBold, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Center },
+            Child = new TextBlock { Text = number, FontSize = 11, FontWeight = FontWeights.SemiBold, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center },
         };
         badge.SetResourceReference(FrameworkElement.StyleProperty, "StudioNumberBadge");
         ((TextBlock)badge.Child).SetResourceReference(TextBlock.ForegroundProperty, "AccentBlueBrush");
         head.Children.Add(badge);
-        TextBlock titleText = new() { Text = title, FontSize = 15, FontWeight = System.Windows.FontWeights.SemiBold, VerticalAlignment = System.Windows.VerticalAlignment.Center, TextWrapping = System.Windows.TextWrapping.Wrap };
+        TextBlock titleText = new() { Text = title, FontSize = 15, FontWeight = FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap };
         titleText.SetResourceReference(TextBlock.ForegroundProperty, "TextBrush");
         Grid.SetColumn(titleText, 1);
         head.Children.Add(titleText);
 
         // Only switches that are Visible while the card is being built are counted. A switch shown
         // or hidden later keeps the total as it was, and a switch added later is never counted.
-        CheckBox[] switches = Descendants(content).OfType<CheckBox>().Where(s => s.Visibility == System.Windows.Visibility.Visible).ToArray();
+        CheckBox[] switches = Descendants(content).OfType<CheckBox>().Where(s => s.Visibility == Visibility.Visible).ToArray();
         // Without visible switches the card has no readout and an empty third column.
         if (switches.Length > 0)
         {
@@ -149,7 +149,7 @@ internal static class StudioControls
                 Child = tally,
                 CornerRadius = new CornerRadius(12),
                 Padding = new Thickness(9, 3, 9, 3),
-                VerticalAlignment = System.Windows.VerticalAlignment.Center,
+                VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(8, 0, 0, 0),
             };
             pill.SetResourceReference(Border.BackgroundProperty, "FieldBrush");
