@@ -14,8 +14,8 @@ internal static class Program
         // Velopack install and update hooks run here first, so a launch made by the updater is
         // handled before any window or mutex exists.
         VelopackApp.Build().Run();
-        // Helper mode: the exact three arguments are the install version passed to
-        // InstallPaths.For and a second value for RemoveMachineCopy; it exits without showing UI.
+        // Helper mode: the exact three arguments are the switch, the Revit version passed to
+        // InstallPaths.For and the backup folder for RemoveMachineCopy; it exits without showing UI.
         if (args.Length == 3 && args[0] == "--remove-machine-install")
         {
             try
@@ -64,12 +64,12 @@ internal static class Program
                 // app.
                 app.ShutdownMode = ShutdownMode.OnMainWindowClose;
                 window.Show();
-                // Waits on the show event for the life of the process (timeout -1, not once-only);
+                // Waits on the show event for the life of the process (no timeout, not once-only);
                 // each signal from a second launch restores, shows and activates the window on the
                 // UI thread.
                 ThreadPool.RegisterWaitForSingleObject(show, (_, _) =>
                     window.Dispatcher.BeginInvoke(() => { if (window.WindowState == WindowState.Minimized) window.WindowState = WindowState.Normal; window.Show(); window.Activate(); }),
-                    null, -1, false);
+                    null, Timeout.Infinite, false);
                 // The automatic check runs after the window is visible; its message is discarded
                 // and only a found update surfaces, as a notice.
                 await CheckForAppUpdateAsync(window, manual: false);
