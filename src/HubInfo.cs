@@ -9,7 +9,7 @@ namespace ObneMex;
 internal static class HubInfo
 {
     /// <summary>
-    /// The Hub's own data under %LOCALAPPDATA%\NIMDEE\Hub. %LOCALAPPDATA%, because builds are
+    /// The Hub's own data under %LOCALAPPDATA%\VELTERIO\Hub. %LOCALAPPDATA%, because builds are
     /// large and must not follow a roaming profile around.
     /// </summary>
     internal static string DataDir => Path.Combine(
